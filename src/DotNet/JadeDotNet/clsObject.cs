@@ -16,7 +16,7 @@ namespace JadeDotNet
         UInt32 m_threadId;
 
         [DllImport("kernel32.dll")]
-        static extern UInt32 GetCurrentThreadId();
+        protected static extern UInt32 GetCurrentThreadId();
 
         public Root()
         {
@@ -156,7 +156,7 @@ namespace JadeDotNet
             return this.ReportError(null, jadeError, pItem, null);
         }
 
-        public void SetTarget(Object obj)
+        virtual public void SetTarget(Object obj)
         {
             m_object = obj;
         }
@@ -354,7 +354,6 @@ namespace JadeDotNet
             }
 
 
-            staticIL.Emit(OpCodes.Ldarg_0);
             staticIL.Emit(OpCodes.Ldstr, m_eventName);
 
             bool isControl = m_eventSource.GetType() == typeof(CDotNetControl);
@@ -475,6 +474,12 @@ namespace JadeDotNet
         public override void RemoveFromIdMap()
         {
             Global.GetGlobals().g_ControlId2Proxy.Remove(GetId());
+        }
+
+        public override void SetTarget(Object obj)
+        {
+            base.SetTarget(obj);
+            m_hostedWinFormsCtrl = obj as System.Windows.Forms.Control;
         }
 
         public System.Windows.Forms.Control GetHostedControl()

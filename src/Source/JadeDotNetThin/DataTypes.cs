@@ -4,6 +4,22 @@ using System.Runtime.InteropServices;
 
 namespace JadeDotNet
 {
+    public enum DotNetTypes
+    {
+        E_OBJECT,
+        E_CONTROL
+    }
+
+    /// <summary>
+    /// Commands that the bridge sends to JADE through Global.CallBack.
+    /// </summary>
+    public enum CallBackCommand
+    {
+        E_DELIVER_EVENT = 1,    // pParam: the event's arguments, name: JADE's handler method
+        E_THREAD_JUMP,          // pParam: the EventData handle for ThreadJump, name: the event
+        E_REPORT_ERROR          // pParam: error number and message, name: the item
+    }
+
     public struct ManagedShortOid
     {
         private UInt32 m_class;
@@ -26,6 +42,17 @@ namespace JadeDotNet
             m_class = classId;
             m_inst = instNo;
             m_thread = System.Threading.Thread.CurrentThread.ManagedThreadId;
+        }
+        public ManagedShortOid(ShortDskObjectId oid)
+            : this(oid.classNo, oid.instId)
+        {
+        }
+        public ShortDskObjectId ToShortDskObjectId()
+        {
+            ShortDskObjectId oid;
+            oid.classNo = m_class;
+            oid.instId = m_inst;
+            return oid;
         }
     }
 
@@ -143,8 +170,8 @@ namespace JadeDotNet
                 IntPtr pUnk = Marshal.GetIUnknownForObject(obj);
                 ManagedShortOid oid = new ManagedShortOid();
                 ObjColl.TryGetValue(pUnk, out oid);
-                ObjColl.Remove(pUnk);
-                Marshal.Release(pUnk);
+                if (ObjColl.Remove(pUnk))
+                    Marshal.Release(pUnk);
                 Marshal.Release(pUnk);
                 OidColl.Remove(oid);
             }

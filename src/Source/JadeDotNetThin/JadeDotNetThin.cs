@@ -12,6 +12,11 @@ using JadeDotNet;
 namespace JadeDotNet
 {    
     /// <summary>
+    /// The host's entry into JADE, handed to Global when JADE loads the library.
+    /// </summary>
+    unsafe public delegate Int32 JadeCallBack(Int32 id, Int32 command, DskParam* pParam, DskParam* pRetn, String name, ShortDskObjectId* pOid, bool isGui);
+
+    /// <summary>
     /// Singleton holding the global proxy tables and the object mapper.
     /// </summary>
     public class Global
@@ -22,6 +27,9 @@ namespace JadeDotNet
 
         // bi-directional Synchronization - original object id token returned to Jade is managed by this collection
         public readonly Obj2Jom g_ObjectMapper;
+
+        // the only joint to JADE, set by the host
+        public JadeCallBack g_JadeCallBack;
 
         //Singleton Static Data
         private static Global m_oneAndOnly = new Global();
@@ -36,6 +44,18 @@ namespace JadeDotNet
         public static Global GetGlobals()
         {
             return m_oneAndOnly;
+        }
+        unsafe public static Int32 CallBack(Int32 id, Int32 command, DskParam* pParam, DskParam* pRetn, String name, ShortDskObjectId* pOid)
+        {
+            return m_oneAndOnly.g_JadeCallBack(id, command, pParam, pRetn, name, pOid, false);
+        }
+        unsafe public static Int32 CallBackGui(Int32 id, Int32 command, DskParam* pParam, DskParam* pRetn, String name, ShortDskObjectId* pOid)
+        {
+            return m_oneAndOnly.g_JadeCallBack(id, command, pParam, pRetn, name, pOid, true);
+        }
+        public static void Log(String line)
+        {
+            System.Diagnostics.Trace.WriteLine(line);
         }
         #endregion // Methods
     };
