@@ -90,6 +90,11 @@ namespace JadeDotNet.Tests
             ManagedShortOid oid = Global.GetGlobals().g_ObjectMapper.Get(target);
             Assert.Same(proxy, Global.GetGlobals().g_Id2Proxy[proxy.GetId()]);
             Assert.Equal((Int32)DotNetTypes.E_OBJECT, proxy.DotNetType());
+            ManagedShortOid otherThreadOid = default(ManagedShortOid);
+            Thread other = new Thread(() => otherThreadOid = new ManagedShortOid(7, (UInt64)proxy.GetId()));
+            other.Start();
+            other.Join();
+            Assert.Same(target, Global.GetGlobals().g_ObjectMapper.Get(otherThreadOid));
 
             proxy.DestroyObject();
 

@@ -54,6 +54,18 @@ namespace JadeDotNet
             oid.instId = m_inst;
             return oid;
         }
+        public override bool Equals(Object obj)
+        {
+            if (!(obj is ManagedShortOid))
+                return false;
+
+            ManagedShortOid other = (ManagedShortOid)obj;
+            return m_class == other.m_class && m_inst == other.m_inst;
+        }
+        public override Int32 GetHashCode()
+        {
+            return m_class.GetHashCode() ^ m_inst.GetHashCode();
+        }
     }
 
     #region BiDirectional sync
