@@ -1,12 +1,5 @@
 using System;
-using System.Security.Permissions;
-using System.Reflection.Emit;
-using System.Runtime.ConstrainedExecution;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using BaseLib;
-using System.Windows.Forms;
-using JadeDotNet;
 
 
 namespace JadeDotNet
@@ -104,7 +97,7 @@ namespace JadeDotNet
         // return the pointer to the ANSI character array
         public unsafe sbyte* AsCharacter()
         {
-            return (sbyte*)(IntPtr)ptrStr;
+            return (sbyte*)ptrStr;
         }
 
         public String AsString()
@@ -112,9 +105,9 @@ namespace JadeDotNet
             return sysStr;
         }
 
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 Marshal.FreeCoTaskMem(globalHeap);
                 globalHeap = IntPtr.Zero;
