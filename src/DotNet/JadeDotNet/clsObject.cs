@@ -91,9 +91,7 @@ namespace JadeDotNet
             {
                 this.RemoveFromIdMap();
 
-                Object obj = m_object;
-
-                Global.GetGlobals().g_ObjectMapper.Remove(obj);
+                Global.GetGlobals().g_ObjectMapper.Remove(m_object);
 
                 IDisposable disposableObj = m_object as IDisposable;
                 if (disposableObj != null)
@@ -112,9 +110,9 @@ namespace JadeDotNet
 
         public EventHandler FindEvent(String key)
         {
-            EventHandler x = null;
-            m_eventHandlers.TryGetValue(key, out x);
-            return x;
+            EventHandler handler = null;
+            m_eventHandlers.TryGetValue(key, out handler);
+            return handler;
         }
 
         public Int32 GetDotNetId()
@@ -129,12 +127,12 @@ namespace JadeDotNet
 
         unsafe public Int32 ImplementedEvents(void* pParams, void* pRetn)
         {
-            return this.ImplementedEvents((DskParam*)(IntPtr)pParams, (DskParam*)(IntPtr)pRetn);
+            return this.ImplementedEvents((DskParam*)pParams, (DskParam*)pRetn);
         }
 
         unsafe public Int32 Invoke(void* pParams, void* pRetn)
         {
-            return this.Invoke((DskParam*)(IntPtr)pParams, (DskParam*)(IntPtr)pRetn);
+            return this.Invoke((DskParam*)pParams, (DskParam*)pRetn);
         }
 
         public Int32 RegisterForEvent(String eventName, String handlerName, [MarshalAs(UnmanagedType.U1)] bool enable)
@@ -179,7 +177,7 @@ namespace JadeDotNet
                 System.Drawing.Color myColor = (System.Drawing.Color)m_object;
                 UInt32 G = (UInt32)myColor.G << 8;
                 UInt32 BG = G | (UInt32)myColor.B << 16;
-                *color = (UInt32)(myColor.R |BG );
+                *color = myColor.R | BG;
             }
             catch (System.SystemException e)
             {
@@ -332,9 +330,9 @@ namespace JadeDotNet
             Type[] delegateTypes = GetDelegateParameterTypes(eventHandlerDelegateType);
             Type[] methodArguments = new Type[4] { typeof(String), typeof(Int32), typeof(bool), typeof(object[]) };
             MethodInfo mi = typeof(EventHandler).GetMethod("CommonEventHandler", methodArguments);
-            DynamicMethod staticDymMethod = new DynamicMethod("JadeDynamicMethodToCallCommonEventHandler", null, delegateTypes, typeof(EventHandler));
+            DynamicMethod staticDynamicMethod = new DynamicMethod("JadeDynamicMethodToCallCommonEventHandler", null, delegateTypes, typeof(EventHandler));
 
-            ILGenerator staticIL = staticDymMethod.GetILGenerator();
+            ILGenerator staticIL = staticDynamicMethod.GetILGenerator();
             staticIL.DeclareLocal(typeof(object[]));
 
             Int32 argCount = delegateTypes.Length;
@@ -357,20 +355,16 @@ namespace JadeDotNet
             staticIL.Emit(OpCodes.Ldstr, m_eventName);
 
             bool isControl = m_eventSource.GetType() == typeof(CDotNetControl);
-            if (isControl)
-                staticIL.Emit(OpCodes.Ldc_I4, m_eventSource.GetDotNetId());
-            else
-                staticIL.Emit(OpCodes.Ldc_I4, m_eventSource.GetDotNetId());
+            staticIL.Emit(OpCodes.Ldc_I4, m_eventSource.GetDotNetId());
 
             staticIL.Emit(isControl ? OpCodes.Ldc_I4_1 : OpCodes.Ldc_I4_0);
             staticIL.Emit(OpCodes.Ldloc_0);
             staticIL.EmitCall(OpCodes.Call, mi, null);
             staticIL.Emit(OpCodes.Ret);
 
-            Delegate del = staticDymMethod.CreateDelegate(eventHandlerDelegateType);
-            m_delegate = del;
+            m_delegate = staticDynamicMethod.CreateDelegate(eventHandlerDelegateType);
 
-            evInfo.AddEventHandler(m_eventSource.GetTarget(), del);
+            evInfo.AddEventHandler(m_eventSource.GetTarget(), m_delegate);
         }
 
         public void Initialize()
@@ -393,11 +387,7 @@ namespace JadeDotNet
             System.Type[] pts = new Type[nParams];
             for (int i = 0; i < nParams; ++i)
             {                 
-                if (parameters[i].ParameterType.IsByRef)
-                    pts[i] = parameters[i].ParameterType;
-
-                else
-                    pts[i] = parameters[i].ParameterType;
+                pts[i] = parameters[i].ParameterType;
             }
             return pts;
         }
