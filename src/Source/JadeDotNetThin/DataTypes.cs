@@ -106,7 +106,7 @@ namespace JadeDotNet
 
         public ManagedShortOid Get(Object obj)
         {
-            ManagedShortOid oid = new ManagedShortOid(0, 0);
+            ManagedShortOid oid = ManagedShortOid.NullOid();
             if (obj == null)
                 return oid;
 
